@@ -503,7 +503,7 @@ namespace mireRa
 
             var ctrl = Program.Controller;
 
-            Mat tMat = LogicalToImageTMat * board.Pose;
+            MatD23 tMat = LogicalToImageTMat * board.Pose;
 
             Point2f ip = view.DPtoIP(new Point2f(args.Location.X, args.Location.Y));
             _logger.Debug($"MouseDown DP=({args.Location.X},{args.Location.Y}) IP=({ip.X}, {ip.Y})");
@@ -521,7 +521,7 @@ namespace mireRa
             var ctrl = Program.Controller;
             var cfg = ctrl.SysConfig;
 
-            Mat tMat = LogicalToImageTMat * board.Pose;
+            MatD23 tMat = LogicalToImageTMat * board.Pose;
 
             Point2f ip = view.DPtoIP(new Point2f(args.Location.X, args.Location.Y));
             _logger.Debug($"MouseUp IP=({ip.X}, {ip.Y})");

@@ -25,7 +25,7 @@ public class GeoCalc
 
         // With no points, max is still below min, which yields Empty. A single point gives a
         // zero-size rectangle.
-        if (xmax < xmin || ymax < ymin) return Rect2d.Empty;
+        if (xmax < xmin || ymax < ymin) return new Rect2d();
 
         return new Rect2d(xmin, ymin, xmax - xmin, ymax - ymin);
     }
@@ -43,7 +43,7 @@ public class GeoCalc
             ymax = Math.Max(ymax, pt.Y);
         }
 
-        if (xmax < xmin || ymax < ymin) return Rect2f.Empty;
+        if (xmax < xmin || ymax < ymin) return new Rect2f();
 
         return new Rect2f(xmin, ymin, xmax - xmin, ymax - ymin);
     }
@@ -117,7 +117,7 @@ public class GeoCalc
         bool r2r1empty = (r2.Width <=0) || r2.Height <=0;
         if(r1r2empty && r2r1empty)
         {
-            return Rect2d.Empty;
+            return new Rect2d();
         }
         else if(r1r2empty)
         {

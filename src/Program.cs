@@ -1,5 +1,6 @@
 using CommandLine;
 using log4net;
+using log4net.Config;
 using Main3DViewLIB;
 using System.Diagnostics;
 using System.Reflection;
@@ -35,6 +36,7 @@ namespace mireRa
 		[STAThread]
 		static void Main()
 		{
+			XmlConfigurator.Configure(new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
 			try
 			{	// 既に同じソフトが起動していないかチェック
 				_mutex = new Mutex(false, Application.ProductName);
@@ -65,7 +67,6 @@ namespace mireRa
 					_logger.Info("Options: " + String.Join(" ", args.Skip(1)));
 
 					Application.EnableVisualStyles();
-					Application.SetHighDpiMode(HighDpiMode.SystemAware);
 					Application.SetCompatibleTextRenderingDefault(false);
 
 					//未捕捉の例外ハンドラを追加
@@ -113,6 +114,7 @@ namespace mireRa
 					_logger.Info("Initializing KGL System...");
 
 					//メイン スレッドの同期コンテキストを取得しておく
+					SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 					Controller.sc = System.Threading.SynchronizationContext.Current;
 
 					// Clamps the mode to 1..4 before casting to the enum, so an out-of-range
@@ -173,10 +175,9 @@ namespace mireRa
 			{
 				FileName = prgStr,
 			};
-			processStartInfo.ArgumentList.Add(num.ToString());
 			// A null user is passed as an empty argument so the starter always receives two
 			// arguments.
-			processStartInfo.ArgumentList.Add(user ?? string.Empty);
+			processStartInfo.Arguments = $"{num} \"{user ?? string.Empty}\"";
 			Process.Start(processStartInfo);
 		}
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using MessagePack;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 
 namespace mireRa;
 
