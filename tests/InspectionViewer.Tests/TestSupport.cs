@@ -16,29 +16,47 @@ using Xunit;
 namespace mireRa.Tests;
 
 /// <summary>
-/// Runs a test body on an STA thread whose Windows Forms synchronization context serves
-/// Program.Controller, as Program.Main sets it up.
+/// Runs test bodies on one STA thread whose Windows Forms synchronization context serves
+/// Program.Controller, as Program.Main sets it up. (Mono's context posts to the first thread that
+/// made one, so every test shares this thread.)
 /// </summary>
 internal static class Ui
 {
+    private static readonly BlockingCollection<Action> work = new();
+
+    static Ui()
+    {
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            while (true)
+            {
+                if (work.TryTake(out Action body, 10)) body();
+                Application.DoEvents();
+            }
+        });
+        thread.IsBackground = true;
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
     public static void Run(Action body)
     {
         Exception error = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        work.Add(() =>
         {
             try
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 body();
             }
             catch (Exception e)
             {
                 error = e;
             }
+            done.Set();
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "the UI thread did not end");
+        Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "the UI thread did not finish");
         if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
     }
 
@@ -60,13 +78,14 @@ internal static class Ui
     /// Runs Program.Controller as Program.Main does and waits until it is READY; call on the UI
     /// thread, and Shutdown (or close the MainForm) afterwards.
     /// </summary>
-    public static AppController StartController(CmdOptions options = null)
+    public static AppController StartController(CmdOptions options = null, Action<AppController> running = null)
     {
         typeof(Program).GetField("_cmdOptions", BindingFlags.NonPublic | BindingFlags.Static)
             .SetValue(null, options ?? new CmdOptions());
         var ctrl = Program.Controller;
         ctrl.sc = SynchronizationContext.Current;
         ctrl.Run();
+        running?.Invoke(ctrl);
         WaitFor(() => ctrl.ControllerState == AppController.enumControllerState.READY
                       && ctrl.StatusMessage == "Ready." && !ctrl.IsRoboBusy, "READY");
         return ctrl;
