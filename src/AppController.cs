@@ -21,29 +21,8 @@ namespace mireRa
     /// Holds the robot, the current scenario, the grabbed camera image and the mode and tool state.
     /// Property changes are posted through sc, so handlers run on that context's thread.
     /// </summary>
-    public class AppController : INotifyPropertyChanged
+    public class AppController : PostingNotifier
     {
-        public SynchronizationContext sc = null;
-
-        public event PropertyChangedEventHandler PropertyChanged;
-        private void SetProperty<T>(ref T field, T value,
-            [CallerMemberName] string propertyName = null)
-        {
-            // A null field is always assigned and always raises a notification, even when the new
-            // value is also null. A non-null field that Equals the new value raises nothing.
-            if ((field != null) && field.Equals(value)) return;
-            field = value;
-            RaisePropertyChanged(propertyName);
-        }
-        private void RaisePropertyChanged([CallerMemberName] string propertyName = null)
-        {
-            // When sc is null the field still changes, but no PropertyChanged is raised at all.
-            sc?.Post(x =>
-            {
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-            }, propertyName);
-        }
-
         #region Public properties
         private log4net.ILog _logger
             = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);

@@ -1,36 +1,16 @@
 using log4net;
 using OpenCvSharp;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 
 namespace mireRa
 {
     /// <summary>
-    /// The XYZ stage that carries the camera. Property changes are posted through sc, as in
-    /// AppController. The machine itself (its motion controller and link) is not driven here: the
-    /// stage stands at the logical origin once Initialize has run.
+    /// The XYZ stage that carries the camera. Property changes are posted through sc. The machine
+    /// itself (its motion controller and link) is not driven here: the stage stands at the logical
+    /// origin once Initialize has run.
     /// </summary>
-    public class RobotBase : INotifyPropertyChanged
+    public class RobotBase : PostingNotifier
     {
         private ILog _logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-
-        public SynchronizationContext sc = null;
-
-        public event PropertyChangedEventHandler PropertyChanged;
-        private void SetProperty<T>(ref T field, T value,
-            [CallerMemberName] string propertyName = null)
-        {
-            if ((field != null) && field.Equals(value)) return;
-            field = value;
-            RaisePropertyChanged(propertyName);
-        }
-        private void RaisePropertyChanged([CallerMemberName] string propertyName = null)
-        {
-            sc?.Post(x =>
-            {
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-            }, propertyName);
-        }
 
         /// <summary>
         /// Without the machine (-o).

@@ -47,41 +47,13 @@ public class ProgramTests : IClassFixture<ProgramRunFixture>
         Assert.Contains("INFO  Main3DView - View created", run.Log);
         Assert.Contains("DEBUG Main3DView - Frame ", run.Log);
     }
+}
 
-    [Fact]
-    public void Logging_NativeLevelsMapToLog4netLevels_UnknownLevelsAreDropped()
-    {
-        // The callback that Program.Main hands to the native library.
-        var callback = typeof(Program).GetNestedTypes(BindingFlags.NonPublic)
-            .SelectMany(t => t.GetMethods(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static))
-            .Single(m => m.Name.StartsWith("<Main>") && m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(int), typeof(string) }));
-        var target = callback.IsStatic ? null : Activator.CreateInstance(callback.DeclaringType, true);
-        var expected = new Dictionary<LogLevel, Level>
-        {
-            [LogLevel.Trace] = Level.Trace,
-            [LogLevel.Debug] = Level.Debug,
-            [LogLevel.Info] = Level.Info,
-            [LogLevel.Warn] = Level.Warn,
-            [LogLevel.Error] = Level.Error,
-            [LogLevel.Fatal] = Level.Fatal,
-        };
-
-        Logs.Clear();
-        foreach (var level in expected.Keys)
-        {
-            callback.Invoke(target, new object[] { (int)level, "message " + level });
-        }
-        callback.Invoke(target, new object[] { 99, "unknown" });
-
-        var events = Logs.Events;
-        Assert.Equal(expected.Count, events.Length);
-        Assert.All(events, e => Assert.Equal("Main3DView", e.LoggerName));
-        foreach (var pair in expected)
-        {
-            Assert.Equal(pair.Value, events.Single(e => e.RenderedMessage == "message " + pair.Key).Level);
-        }
-    }
-
+/// <summary>
+/// Options, as the program is started with them.
+/// </summary>
+public class ProgramOptionsTests
+{
     [Theory]
     [InlineData("-m 9", "SUPERVISOR")]
     [InlineData("-m 0", "INSPECTION")]
@@ -135,6 +107,46 @@ public class ProgramTests : IClassFixture<ProgramRunFixture>
         var (_, log) = ProgramProcess.Run(ProgramProcess.NewWorkDir(), "-o -s 1");
 
         Assert.Contains("ERROR mireRa.Program - " + Path.GetFileNameWithoutExtension(ProgramProcess.StartFile) + " Exists", log);
+    }
+}
+
+/// <summary>
+/// The handlers that Program.Main installs.
+/// </summary>
+public class ProgramHandlerTests
+{
+    [Fact]
+    public void Logging_NativeLevelsMapToLog4netLevels_UnknownLevelsAreDropped()
+    {
+        // The callback that Program.Main hands to the native library.
+        var callback = typeof(Program).GetNestedTypes(BindingFlags.NonPublic)
+            .SelectMany(t => t.GetMethods(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static))
+            .Single(m => m.Name.StartsWith("<Main>") && m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(int), typeof(string) }));
+        var target = callback.IsStatic ? null : Activator.CreateInstance(callback.DeclaringType, true);
+        var expected = new Dictionary<LogLevel, Level>
+        {
+            [LogLevel.Trace] = Level.Trace,
+            [LogLevel.Debug] = Level.Debug,
+            [LogLevel.Info] = Level.Info,
+            [LogLevel.Warn] = Level.Warn,
+            [LogLevel.Error] = Level.Error,
+            [LogLevel.Fatal] = Level.Fatal,
+        };
+
+        Logs.Clear();
+        foreach (var level in expected.Keys)
+        {
+            callback.Invoke(target, new object[] { (int)level, "message " + level });
+        }
+        callback.Invoke(target, new object[] { 99, "unknown" });
+
+        var events = Logs.Events;
+        Assert.Equal(expected.Count, events.Length);
+        Assert.All(events, e => Assert.Equal("Main3DView", e.LoggerName));
+        foreach (var pair in expected)
+        {
+            Assert.Equal(pair.Value, events.Single(e => e.RenderedMessage == "message " + pair.Key).Level);
+        }
     }
 
     [Fact]
