@@ -11,7 +11,7 @@ public class MainForm : Form
 {
     private readonly Main3DViewControl view = new() { Dock = DockStyle.Fill };
     // A negative X keeps the overlays at the right edge of the view.
-    private readonly Main3DViewButton wireframeButton = new() { X = -10, Y = 10, ToolTip = "Wireframe" };
+    private readonly Main3DViewButton wireframeButton = new() { X = -10, Y = 10 };
     private readonly Main3DViewColorMixSlider colorMixSlider = new() { X = -10, Y = 60 };
     private readonly HeatmapSlider heatmapSlider = new() { Dock = DockStyle.Bottom, Height = 60 };
     private readonly StatusStrip statusStrip = new();

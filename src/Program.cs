@@ -36,6 +36,7 @@ namespace mireRa
 		[STAThread]
 		static void Main()
 		{
+			// ログ設定 (log4net.config beside the exe)
 			XmlConfigurator.Configure(new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log4net.config")));
 			try
 			{	// 既に同じソフトが起動していないかチェック
