@@ -54,19 +54,19 @@ namespace mireRa
         }
 
         /// <summary>
-        /// The progress messages are all set before the last await, so that a handler that reads
-        /// StatusMessage on sc's thread runs before the caller's own status after the await.
+        /// Each step yields, so that on sc's thread the notifications posted for it are handled
+        /// (reading the values they name) before the next step, and before the caller's own status
+        /// after the await.
         /// </summary>
         public async Task Initialize()
         {
             IsBusy = true;
             StatusMessage = OfflineMode ? "ステージ初期化中 (オフライン)" : "ステージ初期化中";
+            await Task.Yield();
 
-            await Task.Run(() =>
-            {
-                LogicalPos = new Point2d(0, 0);
-                StatusMessage = $"ステージ原点 (機械座標 {Offset.X}, {Offset.Y}, {Offset.Z})";
-            });
+            LogicalPos = new Point2d(0, 0);
+            StatusMessage = $"ステージ原点 (機械座標 {Offset.X}, {Offset.Y}, {Offset.Z})";
+            await Task.Yield();
 
             IsBusy = false;
         }

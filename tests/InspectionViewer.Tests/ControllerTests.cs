@@ -17,14 +17,16 @@ public class ControllerTests
             var ctrl = Ui.StartController(new CmdOptions { OfflineMode = false }, running =>
                 running.Robo.PropertyChanged += (s, e) => forwarded.Add((e.PropertyName, running.StatusMessage, running.IsRoboBusy)));
             ctrl.Shutdown();
+            // Once the robot's last notification is handled, the controller still says Ready.
+            Ui.WaitFor(() => forwarded.Count(f => f.Name == "IsBusy") == 2, "the robot's notifications");
             Assert.Equal(AppController.enumControllerState.READY, ctrl.ControllerState);
+            Assert.Equal("Ready.", ctrl.StatusMessage);
         });
 
         Assert.Equal((true, false), (forwarded.First(f => f.Name == "IsBusy").Busy, forwarded.Last(f => f.Name == "IsBusy").Busy));
         var statuses = forwarded.Where(f => f.Name == "StatusMessage").ToList();
         Assert.NotEmpty(statuses);
         Assert.All(statuses, f => Assert.StartsWith("ステージ", f.Status));
-        Assert.Equal("Ready.", Program.Controller.StatusMessage);
         Assert.Contains("INFO mireRa.RobotBase - ステージ初期化中", Logs.Text);
     }
 
