@@ -187,31 +187,31 @@ int SetCurrentFillColorToTwoColorGradation(void *handle, Point2f st, Point2f ed,
     return 0;
 }
 
-int Draw2DLine(void *handle, Point2f st, Point2f ed, float strokeWidth, int lineType)
+/* A drawn 2D primitive is only counted for the frame report. */
+static int countPrimitive(void *handle)
 {
     View *v = handle;
-    (void)st; (void)ed; (void)strokeWidth; (void)lineType;
     if (!v) return -1;
     v->primitives++;
     return 0;
+}
+
+int Draw2DLine(void *handle, Point2f st, Point2f ed, float strokeWidth, int lineType)
+{
+    (void)st; (void)ed; (void)strokeWidth; (void)lineType;
+    return countPrimitive(handle);
 }
 
 int Draw2DRectangle(void *handle, Rect2f rc, float strokeWidth, int lineType)
 {
-    View *v = handle;
     (void)rc; (void)strokeWidth; (void)lineType;
-    if (!v) return -1;
-    v->primitives++;
-    return 0;
+    return countPrimitive(handle);
 }
 
 int Draw2DFillRectangle(void *handle, Rect2f rc)
 {
-    View *v = handle;
     (void)rc;
-    if (!v) return -1;
-    v->primitives++;
-    return 0;
+    return countPrimitive(handle);
 }
 
 int CreateD2DBitmapFromCVImg(void *handle, void *cvimg, void **d2dbitmap)
@@ -246,9 +246,7 @@ int DisposeBitmap(void *d2dbitmap)
 
 int Draw2DBitmap(void *handle, void *d2dbitmap, Point2f destPos, float opacity)
 {
-    View *v = handle;
     (void)destPos; (void)opacity;
-    if (!v || !d2dbitmap) return -1;
-    v->primitives++;
-    return 0;
+    if (!d2dbitmap) return -1;
+    return countPrimitive(handle);
 }

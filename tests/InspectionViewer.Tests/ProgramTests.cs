@@ -89,16 +89,18 @@ public class ProgramOptionsTests
         var dir = ProgramProcess.NewWorkDir();
         File.Copy(Path.Combine(ProgramProcess.OutDir, "starter.sh"), Path.Combine(dir, ProgramProcess.StartFile));
         var argsFile = Path.Combine(dir, "starter-args.txt");
+        string[] StarterArgs(string args)
+        {
+            ProgramProcess.Run(dir, args);
+            Ui.WaitFor(() => File.Exists(argsFile) && File.ReadAllText(argsFile).EndsWith("\n"), "the starter");
+            var lines = File.ReadAllLines(argsFile);
+            File.Delete(argsFile);
+            return lines;
+        }
 
-        ProgramProcess.Run(dir, "-o -s 2 -u alice");
-        Ui.WaitFor(() => File.Exists(argsFile) && File.ReadAllText(argsFile).EndsWith("\n"), "the starter");
-        Assert.Equal(new[] { "2", "alice" }, File.ReadAllLines(argsFile));
-
+        Assert.Equal(new[] { "2", "alice" }, StarterArgs("-o -s 2 -u alice"));
         // An absent user is passed as an empty argument.
-        File.Delete(argsFile);
-        ProgramProcess.Run(dir, "-o -s 0");
-        Ui.WaitFor(() => File.Exists(argsFile) && File.ReadAllText(argsFile).EndsWith("\n"), "the starter");
-        Assert.Equal(new[] { "0", "" }, File.ReadAllLines(argsFile));
+        Assert.Equal(new[] { "0", "" }, StarterArgs("-o -s 0"));
     }
 
     [Fact]
