@@ -343,6 +343,7 @@ namespace mireRa
         public void ClearGrabImage(bool redraw = true) {
             GrabImage.cimg.SetTo(new Scalar(0, 0, 0, 255));
             GrabImage.hmap.SetTo(new Scalar(0));
+            RefreshViewImage(redraw);
         }
 
 
@@ -523,10 +524,11 @@ namespace mireRa
                 case 1:  // Color
                     try
                     {
-                        Mat ImgServerImage = new Mat(1024, 1024, MatType.CV_8UC3);
+                        using Mat ImgServerImage = new Mat(1024, 1024, MatType.CV_8UC3);
                         // CvtColor reallocates cimg if the decoded size differs. An undecodable
                         // buffer throws here and returns false.
-                        Cv2.CvtColor(Cv2.ImDecode(buf, ImreadModes.Color), GrabImage.cimg, ColorConversionCodes.BGR2BGRA, 0);
+                        using Mat decoded = Cv2.ImDecode(buf, ImreadModes.Color);
+                        Cv2.CvtColor(decoded, GrabImage.cimg, ColorConversionCodes.BGR2BGRA, 0);
                     }
                     catch (Exception e)
                     {
@@ -538,10 +540,11 @@ namespace mireRa
                 case 2:  // Gray scale (=> DepthMap)
                     try
                     {
-                        Mat ImgServerImage = new Mat(1024, 1024, MatType.CV_16SC1);
+                        using Mat ImgServerImage = new Mat(1024, 1024, MatType.CV_16SC1);
                         // CopyTo reallocates hmap to the decoded size and type. Only this branch
                         // raises ImageChanged.
-                        Cv2.ImDecode(buf, ImreadModes.Unchanged).CopyTo(GrabImage.hmap);
+                        using Mat decoded = Cv2.ImDecode(buf, ImreadModes.Unchanged);
+                        decoded.CopyTo(GrabImage.hmap);
                         ImageChanged?.Invoke(this, new EventArgs());
 
                     }

@@ -150,7 +150,7 @@ public class RemoveBoardLayoutCommand : ICommand
     public readonly Guid BoardID;
     public readonly int BlockID;
 
-    private List<BoardLayout> layouts;
+    private List<BoardLayout> layouts = new List<BoardLayout>();
     private BoardDef boardDef;
 
     public string Name { get { return "Remove the board layout"; } }

@@ -106,17 +106,16 @@ namespace mireRa
 
                 cb.Colors = new Color[] { Color.FromArgb(0, 2, 91), Color.FromArgb(0, 2, 91), Color.FromArgb(0, 108, 251), Color.FromArgb(0, 221, 221), Color.FromArgb(51, 221, 0), Color.FromArgb(255, 252, 0), Color.FromArgb(255, 180, 0), Color.FromArgb(255, 104, 0), Color.FromArgb(226, 22, 0), Color.FromArgb(191, 0, 83), Color.FromArgb(145, 0, 65), Color.FromArgb(145, 0, 65) };
 
-                // Twelve stops: fixed ones at 0 and 1, and ten spread evenly from LValue toward
+                // Twelve stops: fixed ones at 0 and 1, and ten spread evenly from LValue to
                 // RValue, so the colours outside the handles stay at the two end colours.
                 float[] startPosition = new float[2 + 10];
 
                 startPosition[0] = 0.0f;
                 startPosition[1 + 10] = 1.0f;
 
-                // With LValue 0.2 and RValue 0.8, stop n sits at 0.2 + 0.06n, giving 0.2, 0.26 ...
-                // 0.74; RValue itself is never reached, and stop 10 jumps on to 1.0.
+                // With LValue 0.2 and RValue 0.8, stop n sits at 0.2 + 0.6n/9, giving 0.2 ... 0.8.
                 for (int n = 0; n < 10; n++)
-                    startPosition[n + 1] = (float)(_lvalue + (_rvalue - _lvalue) * n / 10.0);
+                    startPosition[n + 1] = (float)(_lvalue + (_rvalue - _lvalue) * n / 9.0);
 
                 // ColorBlend needs Positions to match Colors in length, with 0 first and 1 last,
                 // or setting InterpolationColors throws.

@@ -251,9 +251,9 @@ namespace mireRa
 			MatD23 res = new MatD23();
 			// The tracker disposes the temporary Mats made by GetCvMat and the inversion when the
 			// block ends.
-			using (new ResourcesTracker())
+			using (var t = new ResourcesTracker())
 			{
-				var tmp = GetCvMat().InvertAffineTransform();
+				var tmp = t.T(t.T(GetCvMat()).InvertAffineTransform());
 				res.elem[0] = tmp.At<double>(0, 0);
 				res.elem[1] = tmp.At<double>(0, 1);
 				res.elem[2] = tmp.At<double>(0, 2);
@@ -305,8 +305,7 @@ namespace mireRa
 	}
 
 	/// <summary>
-	/// 3x3 projective matrix stored row-major; point multiplies divide by elem[8] only, not by the
-	/// full homogeneous w.
+	/// 3x3 projective matrix stored row-major; point multiplies divide by the homogeneous w.
 	/// </summary>
 	[MessagePackObject]
 	public class MatD33
@@ -490,26 +489,29 @@ namespace mireRa
 		}
 		public Vec2d Mul(Vec2d v)
 		{
+			double w = elem[6] * v.Item0 + elem[7] * v.Item1 + elem[8];
 			return new Vec2d()
 			{
-				Item0 = (elem[0] * v.Item0 + elem[1] * v.Item1 + elem[2]) / elem[8],
-				Item1 = (elem[3] * v.Item0 + elem[4] * v.Item1 + elem[5]) / elem[8],
+				Item0 = (elem[0] * v.Item0 + elem[1] * v.Item1 + elem[2]) / w,
+				Item1 = (elem[3] * v.Item0 + elem[4] * v.Item1 + elem[5]) / w,
 			};
 		}
 
 		public Point2d Mul(Point2d ps)
 		{
 			Point2d ps_;
-			ps_.X = (elem[0] * ps.X + elem[1] * ps.Y + elem[2]) / elem[8];
-			ps_.Y = (elem[3] * ps.X + elem[4] * ps.Y + elem[5]) / elem[8];
+			double w = elem[6] * ps.X + elem[7] * ps.Y + elem[8];
+			ps_.X = (elem[0] * ps.X + elem[1] * ps.Y + elem[2]) / w;
+			ps_.Y = (elem[3] * ps.X + elem[4] * ps.Y + elem[5]) / w;
 			return ps_;
 		}
 
 		public Point2f Mul(Point2f ps)
 		{
 			Point2f ps_;
-			ps_.X = (float)((elem[0] * ps.X + elem[1] * ps.Y + elem[2]) / elem[8]);
-			ps_.Y = (float)((elem[3] * ps.X + elem[4] * ps.Y + elem[5]) / elem[8]);
+			double w = elem[6] * ps.X + elem[7] * ps.Y + elem[8];
+			ps_.X = (float)((elem[0] * ps.X + elem[1] * ps.Y + elem[2]) / w);
+			ps_.Y = (float)((elem[3] * ps.X + elem[4] * ps.Y + elem[5]) / w);
 			return ps_;
 		}
 
@@ -543,9 +545,9 @@ namespace mireRa
 		public MatD33 Invert()
 		{
 			// SVD inversion returns a pseudo-inverse for a singular matrix instead of throwing.
-			using (new ResourcesTracker())
+			using (var t = new ResourcesTracker())
 			{
-				var tmp = GetCvMat().Inv(DecompTypes.SVD);
+				var tmp = t.T(t.T(t.T(GetCvMat()).Inv(DecompTypes.SVD)).ToMat());
 				// Inv returns CV_64F for CV_64F input, which satisfies the constructor's type
 				// check.
 				return new MatD33(tmp);
@@ -689,11 +691,11 @@ namespace mireRa
 			double s, c;
 			s = Math.Sin(angle);
 			c = Math.Cos(angle);
-			// Here -s sits in row 0 and +s in row 2; the other two rotations place -s above the
-			// diagonal in the same way.
-			return new MatD44(c, 0, -s, 0,
+			// +s sits in row 0 and -s in row 2, so z turns toward x: right-handed, like the X and Z
+			// rotations.
+			return new MatD44(c, 0, s, 0,
 							  0, 1, 0, 0,
-							  s, 0, c, 0,
+							  -s, 0, c, 0,
 							  0, 0, 0, 1);
 		}
 
@@ -758,9 +760,9 @@ namespace mireRa
 		// 逆行列
 		public MatD44 Invert()
 		{
-			using (new ResourcesTracker())
+			using (var t = new ResourcesTracker())
 			{
-				var tmp = GetCvMat().Inv(DecompTypes.SVD);
+				var tmp = t.T(t.T(t.T(GetCvMat()).Inv(DecompTypes.SVD)).ToMat());
 				// A pseudo-inverse comes back for singular input, the same as the 3x3 version.
 				return new MatD44(tmp);
 			}

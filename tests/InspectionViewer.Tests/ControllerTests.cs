@@ -93,6 +93,7 @@ public class ControllerTests
             ctrl.ClearGrabImage();
             Assert.Equal(new Vec4b(0, 0, 0, 255), ctrl.GrabImage.cimg.At<Vec4b>(3, 5));
             Assert.Equal(0, ctrl.GrabImage.hmap.At<ushort>(3, 5));
+            Assert.Equal(2, changed);
         }
         finally
         {

@@ -40,14 +40,18 @@ public class GeometryTests
         Assert.Equal(new Point2d(6, 7), m * new Point2d(1, 1));
         Assert.True((m * m.Invert()).Equal(MatD33.Eye(), 1e-9));
         Assert.True((m * MatD23.RotateMat(0)).Equal(m));
-        // Points are divided by the bottom-right element.
+        // Points are divided by the homogeneous w.
         Assert.Equal(new Point2d(2, 3), new MatD33(1, 0, 0, 0, 1, 0, 0, 0, 2) * new Point2d(4, 6));
+        Assert.Equal(new Point2d(0.5, 1), new MatD33(1, 0, 0, 0, 1, 0, 1, 0, 1) * new Point2d(1, 2));
 
         var r = MatD44.TranslateMat(1, 2, 3) * MatD44.RotateZMat(0.4) * MatD44.ScaleMat(2, 3, 4);
         Assert.True((r * r.Invert()).Equal(MatD44.Eye(), 1e-9));
         Assert.Equal((1.0, 2.0, 3.0), (r[0, 3], r[1, 3], r[2, 3]));
         Assert.True((MatD44.RotateXMat(0.3) * MatD44.RotateXMat(-0.3)).Equal(MatD44.Eye(), 1e-12));
         Assert.True((MatD44.RotateYMat(0.3) * MatD44.RotateYMat(-0.3)).Equal(MatD44.Eye(), 1e-12));
+        // Turning the X rotation by a quarter about Z gives the Y rotation: all three are right-handed.
+        var xTurnedOntoY = MatD44.RotateZMat(Math.PI / 2) * MatD44.RotateXMat(0.3) * MatD44.RotateZMat(-Math.PI / 2);
+        Assert.True(xTurnedOntoY.Equal(MatD44.RotateYMat(0.3), 1e-12));
     }
 
     [Fact]

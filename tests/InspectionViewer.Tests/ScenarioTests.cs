@@ -170,9 +170,12 @@ public class ScenarioTests
         Assert.Equal("SUB", scenario.Boards[boardId].Name);
         Assert.Equal(new[] { 1, 2 }, scenario.Panels[0].SubBoards.Where(l => l.BoardID == boardId).Select(l => l.BlockID).OrderBy(b => b));
 
-        new RemoveBoardLayoutCommand(0, root.BoardID, 0).Execute(scenario);
+        var removeFirst = new RemoveBoardLayoutCommand(0, root.BoardID, 0);
+        removeFirst.Execute(scenario);
         Assert.Same(root, scenario.Panels[0].SubBoards[0]);
         Assert.True(scenario.Boards.ContainsKey(root.BoardID));
+        removeFirst.UnExecute(scenario);
+        Assert.Equal(3, scenario.Panels[0].SubBoards.Count);
     }
 }
 
