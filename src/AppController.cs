@@ -357,12 +357,12 @@ namespace mireRa
                 // The result is recomputed on every get, so it always follows the current robot
                 // pose.
                 var invertedMat = this.RoboPoseMat.Invert();
-                var scaleMat = 1 / SysConfig.UMDot;
+                var scale = 1 / SysConfig.UMDot;
 
                 // The inverse pose moves a logical point into the robot frame, and 1/UMDot turns
                 // um into pixels.
                 var result
-                    = MatD23.ScaleMat(scaleMat, scaleMat) * invertedMat;
+                    = MatD23.ScaleMat(scale, scale) * invertedMat;
 
                 // This flips y and shifts it by ImageHeight, so logical y-up becomes image y-down.
                 // With UMDot 10 and ImageHeight 1024, robot-frame (500, 0) um maps to pixel (50,

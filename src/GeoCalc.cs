@@ -113,17 +113,17 @@ public class GeoCalc
     public static Rect2d UnionRect(Rect2d r1, Rect2d r2)
     {
         // A rectangle with zero or negative width or height counts as empty here.
-        bool r1r2empty = (r1.Width <=0) || r1.Height <=0;
-        bool r2r1empty = (r2.Width <=0) || r2.Height <=0;
-        if(r1r2empty && r2r1empty)
+        bool r1empty = (r1.Width <=0) || r1.Height <=0;
+        bool r2empty = (r2.Width <=0) || r2.Height <=0;
+        if(r1empty && r2empty)
         {
             return new Rect2d();
         }
-        else if(r1r2empty)
+        else if(r1empty)
         {
             return r2;
         }
-        else if(r2r1empty)
+        else if(r2empty)
         {
             return r1;
         }

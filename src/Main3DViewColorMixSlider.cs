@@ -114,17 +114,17 @@ namespace mireRa
 
             // Knob y from Value; with Height 200 the bar is 190 high, so Value 0.5 puts it 95
             // pixels above the bottom.
-            float value = (float)(r.Bottom - r.Height * this.Value);
+            float knobY = (float)(r.Bottom - r.Height * this.Value);
 
             if (this.hover || this.dragging)
                 view.SetCurrentFillColor(128, 128, 128, 1.0f);
             else
                 view.SetCurrentFillColor(0, 0, 0, 1.0f);
 
-            view.Draw2DFillRectangle(new Rect2f(this.RealX + padding, value - knobHalfHeight, padding + barWidth + knobHalfWidth - padding, knobHalfHeight + knobHalfHeight));
+            view.Draw2DFillRectangle(new Rect2f(this.RealX + padding, knobY - knobHalfHeight, padding + barWidth + knobHalfWidth - padding, knobHalfHeight + knobHalfHeight));
 
             view.SetCurrentPenColor(255, 255, 255, 1.0f);
-            view.Draw2DLine(new Point2f(this.RealX + padding, value), new Point2f(this.RealX + padding + barWidth + knobHalfWidth, value), 1.0f, 0);
+            view.Draw2DLine(new Point2f(this.RealX + padding, knobY), new Point2f(this.RealX + padding + barWidth + knobHalfWidth, knobY), 1.0f, 0);
         }
 
         /// <summary>
@@ -168,9 +168,9 @@ namespace mireRa
 
                 // Knob grabbed only within knobCursorHitLen-1 pixels of its line; a press
                 // elsewhere in the area is still used but does not move the value.
-                int value = (int)(r.Bottom - r.Height * this.Value);
+                int knobY = (int)(r.Bottom - r.Height * this.Value);
 
-                if (Math.Abs(e.Location.Y - value) < knobCursorHitLen)
+                if (Math.Abs(e.Location.Y - knobY) < knobCursorHitLen)
                 {
                     this.dragging = true;
                     this.hover = true;
@@ -223,9 +223,9 @@ namespace mireRa
 
                 if (r.Contains(e.Location.X, e.Location.Y))
                 {
-                    int value = (int)(area.Bottom - area.Height * this.Value);
+                    int knobY = (int)(area.Bottom - area.Height * this.Value);
 
-                    if (Math.Abs(e.Location.Y - value) < knobCursorHitLen)
+                    if (Math.Abs(e.Location.Y - knobY) < knobCursorHitLen)
                     {
                         this.hover = true;
                     }

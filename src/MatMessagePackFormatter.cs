@@ -63,9 +63,9 @@ namespace mireRa
                 // be wider than colBytes.
                 for (int i = 0; i < row; i++)
                 {
-                    ReadOnlySequence<byte> row1 = dataBuffer.Slice(colBytes * i, colBytes);
-                    Span<byte> row2 = new Span<byte>(mat.Ptr(i).ToPointer(), colBytes);
-                    row1.CopyTo(row2);
+                    ReadOnlySequence<byte> srcRow = dataBuffer.Slice(colBytes * i, colBytes);
+                    Span<byte> dstRow = new Span<byte>(mat.Ptr(i).ToPointer(), colBytes);
+                    srcRow.CopyTo(dstRow);
                 }
 
                 return mat;

@@ -46,9 +46,9 @@ namespace mireRa
 				if (_mutex.WaitOne(0, false))
 				{	// 起動していなかったとき
 
-					var ass = Assembly.GetExecutingAssembly();
-					var version = ass.GetName().Version.ToString();
-					_logger.Info($"Start {ass.GetName().Name} Version.{version} ...");
+					var assembly = Assembly.GetExecutingAssembly();
+					var version = assembly.GetName().Version.ToString();
+					_logger.Info($"Start {assembly.GetName().Name} Version.{version} ...");
 
 					var args = Environment.GetCommandLineArgs();
 					var parseResult = Parser.Default.ParseArguments<CmdOptions>(args);
