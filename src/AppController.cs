@@ -378,9 +378,8 @@ namespace mireRa
         public MatD23 ImageToLogicalTMat
         {
             get {
-                var tMat = LogicalToImageTMat;
                 // This requires an invertible pose and a non-zero UMDot.
-                return tMat.Invert();
+                return LogicalToImageTMat.Invert();
             }            
         }
 
@@ -430,10 +429,9 @@ namespace mireRa
                 // equivalent angle, such as x + 2π, still normalizes and raises PropertyChanged.
                 if(_currentStampToolAngle == value) { return; }
 
-                double newValue = value;
                 // IEEERemainder yields a value in [-π, π]. Adding 2π to negatives maps the angle
                 // into 0..2π, for example -π/2 becomes 3π/2 and 7 rad becomes about 0.717.
-                newValue = Math.IEEERemainder(newValue, 2 * Math.PI);
+                double newValue = Math.IEEERemainder(value, 2 * Math.PI);
                 if(newValue < 0) { newValue += 2 * Math.PI; }
 
                 _currentStampToolAngle = newValue;
@@ -451,10 +449,6 @@ namespace mireRa
 
             BoardLayout board = Scenario.CurrentBoard;
             if (board == null) return;
-
-            // This composes board pose with logical-to-image, mapping board coordinates to screen
-            // pixels.
-            var tMat = LogicalToImageTMat * board.Pose;
         }
 
         public Boolean IsDraggingSelectionRect { get; set; }
@@ -481,15 +475,8 @@ namespace mireRa
             BoardLayout board = Scenario.CurrentBoard;
             if(board == null) return;
 
-            var ctrl = Program.Controller;
-
-            MatD23 tMat = LogicalToImageTMat * board.Pose;
-
             Point2f ip = view.DPtoIP(new Point2f(args.Location.X, args.Location.Y));
             _logger.Debug($"MouseDown DP=({args.Location.X},{args.Location.Y}) IP=({ip.X}, {ip.Y})");
-
-            var isShiftPressed = (System.Windows.Forms.Control.ModifierKeys & System.Windows.Forms.Keys.Shift) != 0;
-            var isCtrlPressed = (System.Windows.Forms.Control.ModifierKeys & System.Windows.Forms.Keys.Control) != 0;
         }
 
         public void OnMouseUp(Main3DViewControl view, System.Windows.Forms.MouseEventArgs args) {
@@ -497,11 +484,6 @@ namespace mireRa
 
             BoardLayout board = Scenario.CurrentBoard;
             if(board == null) return;
-
-            var ctrl = Program.Controller;
-            var cfg = ctrl.SysConfig;
-
-            MatD23 tMat = LogicalToImageTMat * board.Pose;
 
             Point2f ip = view.DPtoIP(new Point2f(args.Location.X, args.Location.Y));
             _logger.Debug($"MouseUp IP=({ip.X}, {ip.Y})");
@@ -524,13 +506,12 @@ namespace mireRa
                 case 1:  // Color
                     try
                     {
-                        using Mat ImgServerImage = new Mat(1024, 1024, MatType.CV_8UC3);
                         // CvtColor reallocates cimg if the decoded size differs. An undecodable
                         // buffer throws here and returns false.
                         using Mat decoded = Cv2.ImDecode(buf, ImreadModes.Color);
                         Cv2.CvtColor(decoded, GrabImage.cimg, ColorConversionCodes.BGR2BGRA, 0);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         _logger.Error($"Failed to Load Shot Image. {imagetype}");
                         return false;
@@ -540,7 +521,6 @@ namespace mireRa
                 case 2:  // Gray scale (=> DepthMap)
                     try
                     {
-                        using Mat ImgServerImage = new Mat(1024, 1024, MatType.CV_16SC1);
                         // CopyTo reallocates hmap to the decoded size and type. Only this branch
                         // raises ImageChanged.
                         using Mat decoded = Cv2.ImDecode(buf, ImreadModes.Unchanged);
@@ -548,7 +528,7 @@ namespace mireRa
                         ImageChanged?.Invoke(this, new EventArgs());
 
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         _logger.Error($"Failed to Load Shot Image. {imagetype}");
                         return false;

@@ -193,7 +193,7 @@ namespace mireRa
 
             if (ldragging)
             {
-                var a = (double)(e.Location.X - r.X) / (double)(ScaleBarRect.Width);
+                var a = (double)(e.Location.X - r.X) / ScaleBarRect.Width;
                 // The left handle is held at least 0.01 below the right one so they cannot cross
                 // or overlap.
                 this.LValue = Math.Min(Math.Max(0.0, a), _rvalue - 0.01);
@@ -203,7 +203,7 @@ namespace mireRa
 
             if (rdragging)
             {
-                var a = (double)(e.Location.X - r.X) / (double)(ScaleBarRect.Width);
+                var a = (double)(e.Location.X - r.X) / ScaleBarRect.Width;
                 this.RValue = Math.Min(Math.Max(_lvalue + 0.01, a), 1.0);
                 Invalidate();
                 return;

@@ -62,7 +62,7 @@ namespace mireRa
             }
 
             // Face offset by 1 pixel so it sits inside the 2-pixel bevel drawn around it.
-            var rect = new OpenCvSharp.Rect2f(1 + cx, 1 + cy, cw, ch);
+            var rect = new Rect2f(1 + cx, 1 + cy, cw, ch);
 
             view.Draw2DFillRectangle(rect);
 

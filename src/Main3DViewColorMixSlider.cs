@@ -213,15 +213,13 @@ namespace mireRa
                 // Y above the bottom divided by the bar height; both rectangles share Bottom and
                 // Height, and the result is clamped to 0..1 so dragging past the ends holds the
                 // limit.
-                double a = (double)(area.Bottom - e.Location.Y) / (double)(this.ScaleBarRect.Height);
+                double a = (double)(area.Bottom - e.Location.Y) / this.ScaleBarRect.Height;
                 this.Value = Math.Min(Math.Max(0.0, a), 1.0);
                 result = true;
             }
             else
             {
-                Rect2f r = this.SliderAreaRect;
-
-                if (r.Contains(e.Location.X, e.Location.Y))
+                if (area.Contains(e.Location.X, e.Location.Y))
                 {
                     int knobY = (int)(area.Bottom - area.Height * this.Value);
 

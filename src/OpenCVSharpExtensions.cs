@@ -21,7 +21,7 @@ namespace mireRa
 
 		public static Point2d ToPoint2d(this Point2f p)
 		{
-			return new Point2d((double)p.X, (double)p.Y);
+			return new Point2d(p.X, p.Y);
 		}
 
 		/// <summary>
@@ -70,7 +70,7 @@ namespace mireRa
 			var newPts = new PointF[pts.Length];
 			for (int i = 0; i < pts.Length; ++i)
 			{
-				newPts[i] = new PointF((float)pts[i].X, (float)pts[i].Y);
+				newPts[i] = new PointF(pts[i].X, pts[i].Y);
 			}
 			return newPts;
 		}
@@ -78,7 +78,7 @@ namespace mireRa
 		{
 			// The sum of squares is computed in float before widening, so very large coordinates
 			// can overflow to infinity.
-			return (float)Math.Sqrt((double)(p.X * p.X + p.Y * p.Y));
+			return (float)Math.Sqrt(p.X * p.X + p.Y * p.Y);
 		}
 		public static double Norm(this Point2d p)
 		{

@@ -29,9 +29,6 @@ public class Scenario
   {
     // root_board new
     var rootBoard = new BoardDef();
-    // This reads SysConfig through Program.Controller, so the controller must exist before any
-    // Scenario is built.
-    var dotSize = Program.Controller.SysConfig.UMDot;
     rootBoard.Name = "ROOT-A";
     Boards.Add(rootBoard.ID,rootBoard);
 
