@@ -35,7 +35,7 @@ namespace mireRa
         }
         #endregion
 
-        #region Properties - - Scenario
+        #region Properties - Scenario
 
         private bool _isRoboBusy;
         public bool IsRoboBusy
@@ -441,7 +441,7 @@ namespace mireRa
 
         #endregion
 
-        #region Public methods - Mouse Event Hnadling
+        #region Public methods - Mouse Event Handling
 
         public void OnMouseMove(Main3DViewControl view, System.Windows.Forms.MouseEventArgs args) {
             // Input is ignored unless the controller is READY and a current board exists.

@@ -48,7 +48,7 @@ namespace mireRa
 
         }
 
-        #region Ppublic members under Dispose-pattern support
+        #region Public members under Dispose-pattern support
 
         #region IDisposable Support
         [IgnoreMember]

@@ -118,9 +118,10 @@ namespace mireRa
 					SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 					Controller.sc = System.Threading.SynchronizationContext.Current;
 
-					// Clamps the mode to 1..4 before casting to the enum, so an out-of-range
-					// option such as 0 or 9 becomes 1 or 4 instead of an undefined enum value.
-					int appMode = Math.Max(1, Math.Min(CmdOptions.Mode, 4));
+					// Clamps the mode to INSPECTION..SUPERVISOR (1..4) before casting to the enum, so an
+					// out-of-range option such as 0 or 9 becomes 1 or 4 instead of an undefined enum value.
+					int appMode = Math.Max((int)AppController.enumApplicationMode.INSPECTION,
+						Math.Min(CmdOptions.Mode, (int)AppController.enumApplicationMode.SUPERVISOR));
 
 					Controller.ApplicationMode = (AppController.enumApplicationMode)appMode;
 					Controller.Run();
