@@ -155,18 +155,18 @@ namespace mireRa
 			_logger.Info("Exit application.\n");
 		}
 
-		static void prgStart(string prgStr, int num, string user)
+		static void prgStart(string prgFile, int mode, string user)
 		{
 			_logger.Info("Elravio3dStart起動");
 			// When a process with the same name is already running, no second copy is started.
-			var processes = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(prgStr));
+			var processes = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(prgFile));
 			if (processes.Length != 0)
 			{
 				_logger.Error("Elravio3dStart Length");
 				return;
 			}
 
-			if (!System.IO.File.Exists(prgStr))
+			if (!System.IO.File.Exists(prgFile))
 			{
 				// プロセスの起動に失敗
 				_logger.Error("Elravio3dStart Exists");
@@ -175,11 +175,11 @@ namespace mireRa
 
 			var processStartInfo = new ProcessStartInfo()
 			{
-				FileName = prgStr,
+				FileName = prgFile,
 			};
 			// A null user is passed as an empty argument so the starter always receives two
 			// arguments.
-			processStartInfo.Arguments = $"{num} \"{user ?? string.Empty}\"";
+			processStartInfo.Arguments = $"{mode} \"{user ?? string.Empty}\"";
 			Process.Start(processStartInfo);
 		}
 
