@@ -3,10 +3,10 @@
  * and is not rebuilt here. Built by gcc into libMain3DView.so beside the exe, to which Mono maps
  * the DllImport name. It exports only the functions that the program calls, with the signatures
  * of src/MainViewLIB.cs, and keeps the state such a library keeps: each view's window and image
- * size, shader parameters, wireframe mode and current colours, and each bitmap's pixel size. It
- * maps display points to image points (the image stretched over the window) and, on Render, calls
- * the 3D and 2D callbacks and reports through the log callback how many 2D primitives the frame
- * drew. It draws no pixels.
+ * size, shader parameters and wireframe mode, and each bitmap's pixel size. It maps display points
+ * to image points (the image stretched over the window) and, on Render, calls the 3D and 2D
+ * callbacks and reports through the log callback how many 2D primitives the frame drew. It draws
+ * no pixels.
  */
 #include <stdarg.h>
 #include <stdint.h>
@@ -32,7 +32,6 @@ typedef struct {
     int imgWidth, imgHeight;
     float zscale, hmapOffset, hmapScale, hmapRatio, hmapGrayRatio;
     int wireframe;
-    ColorF pen, fill;
     int primitives; /* 2D primitives drawn in the current frame */
 } View;
 
@@ -56,12 +55,6 @@ static void logf_(int level, const char *fmt, ...)
     for (i = 0; text[i]; i++) wide[i] = (unsigned char)text[i];
     wide[i] = 0;
     logCallback(level, wide);
-}
-
-static ColorF rgba(int r, int g, int b, float a)
-{
-    ColorF c = { r / 255.0f, g / 255.0f, b / 255.0f, a };
-    return c;
 }
 
 void SetLogCallback(LogCallback callback)
@@ -161,30 +154,23 @@ int DPToIP(void *handle, Point2f dp, Point2f *ip)
     return 0;
 }
 
+/* Colours are taken and not kept: nothing is drawn with them. */
 int SetCurrentPenColor(void *handle, int r, int g, int b, float a)
 {
-    View *v = handle;
-    if (!v) return -1;
-    v->pen = rgba(r, g, b, a);
-    return 0;
+    (void)r; (void)g; (void)b; (void)a;
+    return handle ? 0 : -1;
 }
 
 int SetCurrentFillColor(void *handle, int r, int g, int b, float a)
 {
-    View *v = handle;
-    if (!v) return -1;
-    v->fill = rgba(r, g, b, a);
-    return 0;
+    (void)r; (void)g; (void)b; (void)a;
+    return handle ? 0 : -1;
 }
 
-/* The fill becomes the start colour; a gradient is not drawn. */
 int SetCurrentFillColorToTwoColorGradation(void *handle, Point2f st, Point2f ed, ColorF stcol, float stpos, ColorF edcol, float edpos)
 {
-    View *v = handle;
-    (void)st; (void)ed; (void)stpos; (void)edcol; (void)edpos;
-    if (!v) return -1;
-    v->fill = stcol;
-    return 0;
+    (void)st; (void)ed; (void)stcol; (void)stpos; (void)edcol; (void)edpos;
+    return handle ? 0 : -1;
 }
 
 /* A drawn 2D primitive is only counted for the frame report. */
